@@ -174,7 +174,7 @@ public partial class MainWindow : Window
             };
 
             StatusLabel.Text = "BRIVIVIK odpala... Do zobaczenia na serwerze!";
-            var process = await launcher.CreateProcessAsync(fabricVersion, launchOption);
+            using var process = await launcher.CreateProcessAsync(fabricVersion, launchOption);
 
             this.Hide();
             process.Start();
@@ -202,6 +202,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            this.Show();
             MessageBox.Show($"Błąd krytyczny: {ex.Message}");
             PlayButton.IsEnabled = true;
             RamSlider.IsEnabled = true;
@@ -288,8 +289,8 @@ public partial class MainWindow : Window
             {
                 StatusLabel.Text = "Synchronizacja modów z serwerem...";
                 var response = await client.GetStringAsync(repoApi);
-                var serverMods = response.Split(new[] { "\"name\":\"" }, StringSplitOptions.None)
-                                         .Skip(1).Select(x => x.Split('"')[0])
+                var serverMods = JsonNode.Parse(response)!.AsArray()
+                                         .Select(x => x?["name"]?.GetValue<string>() ?? "")
                                          .Where(x => x.EndsWith(".jar") && x == Path.GetFileName(x)).ToList();
 
                 var localMods = Directory.GetFiles(modsFolder, "*.jar").Select(Path.GetFileName).ToList();
