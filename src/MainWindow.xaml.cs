@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         if (nick.Length > 2 && nick != "Twój Nick")
         {
             try {
-                SkinHead.Source = new BitmapImage(new Uri($"{"https://"}minotar.net/avatar/{nick}/128.png"));
+                SkinHead.Source = new BitmapImage(new Uri($"https://minotar.net/avatar/{nick}/128.png"));
             }
             catch { /* ignorujemy */ }
         }
@@ -278,8 +278,8 @@ public partial class MainWindow : Window
         string modsFolder = Path.Combine(path.BasePath, "mods");
         if (!Directory.Exists(modsFolder)) Directory.CreateDirectory(modsFolder);
 
-        string repoApi = "https://" + "api.github.com/repos/Landenex/BRIVIVIK-Mody/contents/";
-        string rawUrl = "https://" + "raw.githubusercontent.com/Landenex/BRIVIVIK-Mody/main/";
+        string repoApi = "https://api.github.com/repos/Landenex/BRIVIVIK-Mody/contents/";
+        string rawUrl = "https://raw.githubusercontent.com/Landenex/BRIVIVIK-Mody/main/";
 
         using (var client = new HttpClient())
         {
@@ -324,7 +324,7 @@ public partial class MainWindow : Window
                 
                 using (var client = new HttpClient())
                 {
-                    string url = $"{"https://"}raw.githubusercontent.com/Landenex/BRIVIVIK-Mody/main/servers.dat";
+                    string url = "https://raw.githubusercontent.com/Landenex/BRIVIVIK-Mody/main/servers.dat";
                     var bytes = await client.GetByteArrayAsync(url);
                     await File.WriteAllBytesAsync(serverFile, bytes);
                 }
