@@ -81,9 +81,8 @@ public partial class MainWindow : Window
         try
         {
             var handler = JELoginHandlerBuilder.BuildDefault();
-            var session = await handler.AuthenticateInteractively();
+            _session = await handler.AuthenticateInteractively();
             
-            _session = session;
             UsernameBox.Text = _session.Username;
             UsernameBox.IsEnabled = false;
             MSLoginButton.IsEnabled = false;
@@ -294,7 +293,7 @@ public partial class MainWindow : Window
                                          .Where(x => x.EndsWith(".jar") && x == Path.GetFileName(x)).ToList();
 
                 var localMods = Directory.GetFiles(modsFolder, "*.jar").Select(Path.GetFileName).ToList();
-                foreach (var local in localMods.ToList())
+                foreach (var local in localMods)
                 {
                     if (local != null && !serverMods.Contains(local)) File.Delete(Path.Combine(modsFolder, local));
                 }
